@@ -25,7 +25,7 @@ public sealed class TunServiceHost : IDisposable
     readonly CancellationTokenSource _cts = new();
     /// <summary>
     /// Absolute number of the first line still held in _log. Example: after 1001 lines, 200 have
-    /// been dropped, so _logBase is 200, 801 lines remain and the total is 1001.
+    /// been dropped, so _logBase is 200, 801 lines remain and next is 1001.
     /// </summary>
     int _logBase;            // сколько строк уже уехало в кольцевой буфер
     string? _lastError;
@@ -163,9 +163,9 @@ public sealed class TunServiceHost : IDisposable
                 {
                     int skip = Math.Max(0, from - _logBase);
                     string[] chunk = skip < _log.Count ? _log.Skip(skip).ToArray() : Array.Empty<string>();
-                    // total is the next absolute number, which the client sends back as from on
+                    // next is the next absolute number, which the client sends back as from on
                     // its next request.
-                    return new { ok = true, lines = chunk, total = _logBase + _log.Count };
+                    return new { ok = true, lines = chunk, next = _logBase + _log.Count };
                 }
             }
             case "stop":
