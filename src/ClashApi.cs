@@ -1,7 +1,7 @@
 using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Net.Http.Json;
+using System.Text;
 using System.Text.Json;
 
 namespace Tonnel.Core;
@@ -38,7 +38,8 @@ public sealed class ClashApi : IDisposable
         try
         {
             using var cts = new CancellationTokenSource(3000);
-            using var r = await _http.PutAsJsonAsync("proxies/select", new { name = tag }, cts.Token);
+            using var body = new StringContent(JsonSerializer.Serialize(new { name = tag }), Encoding.UTF8, "application/json");
+            using var r = await _http.PutAsync("proxies/select", body, cts.Token);
             return r.IsSuccessStatusCode;
         }
         catch { return false; }

@@ -11,7 +11,11 @@ namespace Tonnel.Core;
 /// <summary>Загрузка подписок и разбор их содержимого.</summary>
 public static class Subscriptions
 {
-    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
+    // заголовки вроде profile-title и announce приходят и в UTF-8
+    private static readonly HttpClient Http = new(new SocketsHttpHandler { ResponseHeaderEncodingSelector = (_, _) => Encoding.UTF8 })
+    {
+        Timeout = TimeSpan.FromSeconds(20),
+    };
 
     /// <summary>
     /// Загружает подписку. При успехе обновляет existing на месте (Id сохраняется) или создаёт новую;
