@@ -23,6 +23,9 @@ public sealed class App : IDisposable
         {
             lock (_posted) _posted.Add(JsonDocument.Parse(json).RootElement.Clone());
         });
+        // Controller сначала опрашивает ядра («version»); под Wine запуск процесса, наложившийся
+        // на такой опрос соседнего теста, иногда не возвращается — ждём конца опроса
+        WaitFor("state", s => s.GetProperty("cores").GetProperty("xray").ValueKind == JsonValueKind.String);
     }
 
     public int Mark()

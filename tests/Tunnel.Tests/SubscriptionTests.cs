@@ -159,8 +159,9 @@ public class SubscriptionTests
         mark = app.Mark();
         app.Send(new { type = "removeSub", id = "manual" });
         app.Toast("«Мои ключи» удалена.", mark);
-        Assert.Equal(remote, app.WaitFor("state", from: mark).GetProperty("activeSub").GetString());
-        Assert.Equal(remote, Store.Load().Subs.Single().Id);
+        app.WaitFor("state", s => s.GetProperty("activeSub").GetString() == remote
+                                  && s.GetProperty("subs").GetArrayLength() == 1, mark);
+        Assert.Equal(remote, Store.Load().Settings.ActiveSub);
     }
 
     [Fact]
