@@ -9,6 +9,12 @@ public class StartTests
     [Fact]
     public void InitPostsStateAndLogThenTheLinkGivenAtStart()
     {
+        Platform.RegisterProtocol();
+        foreach (var scheme in new[] { "tunnel", "tonnel" })
+        {
+            using var cmd = Registry.CurrentUser.OpenSubKey($@"Software\Classes\{scheme}\shell\open\command")!;
+            Assert.Equal($"\"{Platform.ExePath}\" \"%1\"", cmd.GetValue(""));
+        }
         using var app = new App(st => st.Settings.Theme = "oled");
         // как Program: первый аргумент через ImportFromArg в Import, до готовности окна
         app.C.Import(Platform.ImportFromArg("tunnel://import/?url=https%3A%2F%2Fsub.example%2Fa")!);
