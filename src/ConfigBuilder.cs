@@ -29,7 +29,7 @@ public static class ConfigBuilder
         {
             ["type"] = "urltest",
             ["tag"] = "auto",
-            ["outbounds"] = Arr(tags),
+            ["outbounds"] = LinkParser.Arr(tags),
             ["url"] = "https://www.gstatic.com/generate_204",
             ["interval"] = "3m",
         });
@@ -37,7 +37,7 @@ public static class ConfigBuilder
         {
             ["type"] = "selector",
             ["tag"] = "select",
-            ["outbounds"] = Arr(tags.Prepend("auto")),
+            ["outbounds"] = LinkParser.Arr(tags.Prepend("auto")),
             ["default"] = tags.Contains(st.Selected) ? st.Selected : "auto",
             ["interrupt_exist_connections"] = true,
         });
@@ -48,7 +48,7 @@ public static class ConfigBuilder
             {
                 ["type"] = "tun",
                 ["tag"] = "tun-in",
-                ["address"] = Arr(["172.19.0.1/30", "fdfe:dcba:9876::1/126"]),
+                ["address"] = LinkParser.Arr(["172.19.0.1/30", "fdfe:dcba:9876::1/126"]),
                 ["auto_route"] = true,
                 ["strict_route"] = true,
                 ["stack"] = "mixed",
@@ -69,8 +69,8 @@ public static class ConfigBuilder
         };
         // в TUN трафик самого Xray не должен снова попасть в туннель
         if (mixedPort == 0 && viaXray.Count > 0)
-            rules.Add(new JsonObject { ["process_name"] = Arr(["xray.exe"]), ["outbound"] = "direct" });
-        if (st.BypassRu) rules.Add(new JsonObject { ["domain_suffix"] = Arr(RuZones), ["outbound"] = "direct" });
+            rules.Add(new JsonObject { ["process_name"] = LinkParser.Arr(["xray.exe"]), ["outbound"] = "direct" });
+        if (st.BypassRu) rules.Add(new JsonObject { ["domain_suffix"] = LinkParser.Arr(RuZones), ["outbound"] = "direct" });
 
         var root = new JsonObject
         {
@@ -83,7 +83,7 @@ public static class ConfigBuilder
                     new JsonObject { ["type"] = "udp", ["tag"] = "local", ["server"] = st.DirectDns },
                 },
                 ["rules"] = st.BypassRu
-                    ? new JsonArray(new JsonObject { ["domain_suffix"] = Arr(RuZones), ["server"] = "local" })
+                    ? new JsonArray(new JsonObject { ["domain_suffix"] = LinkParser.Arr(RuZones), ["server"] = "local" })
                     : new JsonArray(),
                 ["final"] = "remote",
             },
@@ -146,7 +146,7 @@ public static class ConfigBuilder
             rules.Add(new JsonObject
             {
                 ["type"] = "field",
-                ["inboundTag"] = Arr(["in-" + s.Tag]),
+                ["inboundTag"] = LinkParser.Arr(["in-" + s.Tag]),
                 ["outboundTag"] = $"{s.Tag}-0",
             });
         }
@@ -158,6 +158,4 @@ public static class ConfigBuilder
             ["routing"] = new JsonObject { ["rules"] = rules },
         }.ToJsonString();
     }
-
-    private static JsonArray Arr(IEnumerable<string> items) => new(items.Select(x => (JsonNode)JsonValue.Create(x)).ToArray());
 }

@@ -588,7 +588,7 @@ public static class LinkParser
     public static string Hash(string s)
         => Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(s))).Substring(0, 10).ToLowerInvariant();
 
-    private static JsonArray Arr(IEnumerable<string> items) => new(items.Select(x => (JsonNode)JsonValue.Create(x)!).ToArray());
+    internal static JsonArray Arr(IEnumerable<string> items) => new(items.Select(x => (JsonNode)JsonValue.Create(x)!).ToArray());
 
     // ---------- утилиты ----------
 

@@ -55,9 +55,8 @@ sealed class Core(bool xray)
     public void Log(string level, string text)
     {
         var line = xray
-            ? $"{DateTime.Now:yyyy/MM/dd HH:mm:ss} [{(level == "FATAL" ? "Error" : level)}] {text}"
+            ? $"{DateTime.Now:yyyy/MM/dd HH:mm:ss} [{level}] {text}"
             : $"{level.ToUpperInvariant()}[{Environment.TickCount64 / 1000 % 10000:0000}] {text}";
-        if (level == "FATAL" && xray) line = "FATAL " + line;
         lock (_logGate) (level is "FATAL" or "ERROR" ? Console.Error : Console.Out).WriteLine(line);
     }
 
