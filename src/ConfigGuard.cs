@@ -10,8 +10,7 @@ namespace Tonnel.Core;
 /// </summary>
 public static class ConfigGuard
 {
-    // пути к файлам TLS в любом месте конфига
-    private static readonly string[] SingFiles = ["certificate_path", "key_path", "client_certificate_path", "client_key_path"];
+    // пути к файлам TLS в любом месте конфига Xray
     private static readonly string[] XrayFiles = ["certificateFile", "keyFile"];
 
     public static string SingBox(string json)
@@ -28,7 +27,9 @@ public static class ConfigGuard
         if (root["experimental"]?["cache_file"]?["path"] != null) throw Refuse("путь к файлу кеша не разрешён");
         if (Items(root["route"]?["rule_set"]).Any(r => (string?)r["type"] == "local"))
             throw Refuse("локальные наборы правил не разрешены");
-        if (HasKey(root, SingFiles)) throw Refuse("пути к файлам сертификатов не разрешены");
+        // любой путь к файлу, папке или программе в любом месте конфига: сертификаты, ключи, tor
+        if (HasKey(root, k => k.EndsWith("_path", StringComparison.Ordinal) || k.EndsWith("_directory", StringComparison.Ordinal)))
+            throw Refuse("пути к файлам и папкам не разрешены");
         return json;
     }
 
@@ -40,7 +41,7 @@ public static class ConfigGuard
                 throw Refuse("inbound Xray слушает не только этот компьютер");
         if (root["log"] is JsonObject log && new[] { "access", "error" }.Any(k => (string?)log[k] is { Length: > 0 } v && v != "none"))
             throw Refuse("журнал Xray в файл не разрешён");
-        if (HasKey(root, XrayFiles)) throw Refuse("пути к файлам сертификатов не разрешены");
+        if (HasKey(root, XrayFiles.Contains)) throw Refuse("пути к файлам сертификатов не разрешены");
         return json;
     }
 
@@ -63,10 +64,10 @@ public static class ConfigGuard
         => host is not null && (host.Equals("localhost", StringComparison.OrdinalIgnoreCase)
                                 || IPAddress.TryParse(host, out var ip) && IPAddress.IsLoopback(ip));
 
-    private static bool HasKey(JsonNode? node, string[] keys) => node switch
+    private static bool HasKey(JsonNode? node, Func<string, bool> bad) => node switch
     {
-        JsonObject o => o.Any(kv => keys.Contains(kv.Key) || HasKey(kv.Value, keys)),
-        JsonArray a => a.Any(x => HasKey(x, keys)),
+        JsonObject o => o.Any(kv => bad(kv.Key) || HasKey(kv.Value, bad)),
+        JsonArray a => a.Any(x => HasKey(x, bad)),
         _ => false,
     };
 

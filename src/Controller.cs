@@ -769,7 +769,12 @@ public sealed class Controller
             if (await _api.Select(tag))
                 Log("выбран сервер: " + NameOf(tag));
             else
+            {
                 Toast("Не удалось переключить сервер на лету, переподключаюсь.", "info");
+                await Disconnect();
+                await Connect();
+                return;
+            }
         }
         PushState();
     }

@@ -35,7 +35,8 @@ public static class Updater
         {
             throw new InvalidDataException("файл версии на сайте повреждён.");
         }
-        return Full(u.Version) > Full(Current) ? u : null;
+        u = u with { Version = Full(u.Version) };
+        return u.Version > Full(Current) ? u : null;
     }
 
     // 1.2 и 1.2.0.0 — одна версия

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Microsoft.Win32;
 using Tonnel.Core;
 
@@ -64,7 +65,19 @@ public class ConnectTests
         app.Send(new { type = "select", tag });
         app.Log("выбран сервер: Второй", mark);
         Assert.Equal(tag, Store.Load().Settings.Selected);
+
+        // ключ, добавленный во время работы, ядру ещё неизвестен: выбор его переподключает с ним по умолчанию
         mark = app.Mark();
+        app.Send(new { type = "addSub", text = Trojan(echo.Port, "Третий") });
+        app.Toast("после переподключения", mark);
+        var third = app.C.State.Subs[0].Servers[2].Tag;
+        var since = on.GetProperty("since").GetInt64();
+        app.Send(new { type = "select", tag = third });
+        app.Toast("переподключаюсь", mark);
+        app.WaitFor("state", st => st.GetProperty("status").GetString() == "on" && st.GetProperty("since").GetInt64() != since, mark);
+        var select = JsonNode.Parse(File.ReadAllText(AppPaths.Config))!["outbounds"]!.AsArray().Single(o => (string?)o!["tag"] == "select")!;
+        Assert.Equal(third, (string?)select["default"]);
+
         app.Send(new { type = "ping" });
         var pinged = app.WaitFor("state", st => !st.GetProperty("pinging").GetBoolean(), app.Mark());
         Assert.True(Server(pinged, 0).GetProperty("ping").GetInt32() > 0);
