@@ -6,4 +6,4 @@ cd "$(dirname "$0")/.."
 source scripts/wine.sh
 publish src out/app
 cores out/app
-exec timeout "${TUNNEL_TIMEOUT:-12h}" wine out/app/Tunnel.exe "$@"
+exec timeout --foreground "${TUNNEL_TIMEOUT:-12h}" wine out/app/Tunnel.exe "$@"
