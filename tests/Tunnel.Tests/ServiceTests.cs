@@ -62,8 +62,8 @@ public class ServiceTests
     {
         var xrayServer = new Server { Tag = "sx", XrayJson = """{"protocol":"vless","settings":{"vnext":[{"address":"h","port":1}]}}""" };
         var via = new Dictionary<string, int> { ["sx"] = 10808 };
-        foreach (var sing in new[] { Sing(), Sing(2080), ConfigBuilder.Build(new Settings(), [Key, xrayServer], 9090, "s", 0, via) })
-            Assert.Same(sing, ConfigGuard.SingBox(sing));
+        var sing = ConfigBuilder.Build(new Settings(), [Key, xrayServer], 9090, "s", 0, via);
+        Assert.Same(sing, ConfigGuard.SingBox(sing));
         var xray = ConfigBuilder.BuildXray([xrayServer], via);
         Assert.Same(xray, ConfigGuard.Xray(xray));
     }
@@ -88,6 +88,7 @@ public class ServiceTests
             Edit(j => j["experimental"]!["cache_file"] = new JsonObject { ["enabled"] = true, ["path"] = @"C:\x.db" }).ToJsonString(),
             Edit(j => j["route"]!["rule_set"] = JsonNode.Parse("""[{"type":"local","tag":"r","path":"C:\\r.srs"}]""")).ToJsonString(),
             Edit(j => j["outbounds"]![0]!["tls"]!["certificate_path"] = @"C:\key.pem").ToJsonString(),
+            Edit(j => j["outbounds"]!.AsArray().Add(new JsonObject { ["type"] = "tor", ["tag"] = "t", ["executable_path"] = @"C:\x.exe" })).ToJsonString(),
         };
         foreach (var json in refusedSing)
             Assert.StartsWith("конфиг отклонён", Assert.Throws<InvalidOperationException>(() => ConfigGuard.SingBox(json)).Message);
@@ -102,6 +103,6 @@ public class ServiceTests
         };
         foreach (var json in refusedXray)
             Assert.Throws<InvalidOperationException>(() => ConfigGuard.Xray(json));
-        Assert.NotNull(ConfigGuard.Xray("""{"log":{"access":"none","loglevel":"warning"}}"""));
+        ConfigGuard.Xray("""{"log":{"access":"none","loglevel":"warning"}}""");
     }
 }

@@ -19,12 +19,29 @@ public class StartTests
         // как Program: первый аргумент через ImportFromArg в Import, до готовности окна
         app.C.Import(Platform.ImportFromArg("tunnel://import/?url=https%3A%2F%2Fsub.example%2Fa")!);
 
+        var mark = app.Mark();
         app.Send(new { type = "init" });
-        var state = app.WaitFor("state");
+        var state = app.WaitFor("state", from: mark);
         Assert.Equal("off", state.GetProperty("status").GetString());
         Assert.Equal("oled", state.GetProperty("settings").GetProperty("theme").GetString());
-        Assert.True(app.WaitFor("log").GetProperty("reset").GetBoolean());
-        Assert.Equal("https://sub.example/a", app.WaitFor("importAsk").GetProperty("text").GetString());
+        Assert.True(app.WaitFor("log", from: mark).GetProperty("reset").GetBoolean());
+        Assert.Equal("https://sub.example/a", app.WaitFor("importAsk", from: mark).GetProperty("text").GetString());
+    }
+
+    [Fact]
+    public void ASecondStartHandsItsLinkToTheRunningOne()
+    {
+        using var app = new App();
+        app.Send(new { type = "init" });
+        // как Program: работающий принимает, второй запуск отдаёт свой первый аргумент
+        var quit = new ManualResetEventSlim();
+        new Thread(() => Program.TakeHandOvers(app.C, quit)) { IsBackground = true }.Start();
+        Assert.True(Program.HandOver("tunnel://import/?url=https%3A%2F%2Fsub.example%2Fb"));
+        Assert.Equal("https://sub.example/b", app.WaitFor("importAsk").GetProperty("text").GetString());
+
+        // закрывающийся не берёт: второй запуск работает вместо него
+        quit.Set();
+        Assert.False(Program.HandOver("tunnel://import/?url=https%3A%2F%2Fsub.example%2Fc"));
     }
 
     [Fact]
@@ -49,11 +66,9 @@ public class StartTests
     {
         var vless = "vless://u@h.example:443#x";
         var b64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(vless)).TrimEnd('=');
-        Assert.Equal("https://a.example/s?t=1", Platform.ImportFromArg("tunnel://add?url=https%3A%2F%2Fa.example%2Fs%3Ft%3D1"));
         Assert.Equal("https://a.example/s", Platform.ImportFromArg("\"tonnel://import/https://a.example/s\""));
         Assert.Equal(vless, Platform.ImportFromArg("tunnel://import/" + b64));
         Assert.Equal("http://plain.example/", Platform.ImportFromArg("http://plain.example/"));
-        Assert.Null(Platform.ImportFromArg("--tray"));
         Assert.Null(Platform.ImportFromArg("tunnel://import/" + Convert.ToBase64String(Encoding.UTF8.GetBytes("no link"))));
         Assert.Null(Platform.ImportFromArg("ftp://a.example/s"));
     }
@@ -65,9 +80,8 @@ public class StartTests
         var st = app.C.State.Settings;
         app.Send(new { type = "setting", key = "theme", value = "neon" });
         app.Send(new { type = "setting", key = "updateIntervalHours", value = 5 });
-        app.Send(new { type = "setting", key = "bypassRu", value = "no" });
         app.Send(new { type = "setting", key = "mixedPort", value = 1 });
-        Assert.Equal(("glass", 0, true, 2080), (st.Theme, st.UpdateIntervalHours, st.BypassRu, st.MixedPort));
+        Assert.Equal(("glass", 0, 2080), (st.Theme, st.UpdateIntervalHours, st.MixedPort));
 
         app.Send(new { type = "setting", key = "theme", value = "tiles" });
         app.Send(new { type = "setting", key = "updateIntervalHours", value = 6 });

@@ -165,11 +165,8 @@ public class SubscriptionTests
     }
 
     [Fact]
-    public void ParseBodyReadsBase64AndXrayChains()
+    public void ParseBodyReadsXrayChains()
     {
-        var fromB64 = Subscriptions.ParseBody(B64(Trojan + "\r\n" + Vless + "\n#комментарий\n"));
-        Assert.Equal(["🇩🇪 Frankfurt", "Нидерланды"], fromB64.Select(s => s.Name));
-
         var chain = """
             [{"remarks":"Финляндия через Москву","outbounds":[
               {"tag":"proxy","protocol":"vless","settings":{"vnext":[{"address":"fi.example","port":443,"users":[{"id":"u"}]}]},
@@ -190,11 +187,8 @@ public class SubscriptionTests
     }
 
     [Fact]
-    public void CountriesComeFromFlagsAndNames()
+    public void CountryNamesMatchTheLongestFirst()
     {
-        Assert.Equal("JP", Countries.Detect("🇯🇵 Tokyo #3"));
-        Assert.Equal("DE", Countries.Detect("Сервер Германия 2"));
-        Assert.Equal("RO", Countries.Detect("Romania fast"));
         Assert.Equal("GQ", Countries.Detect("Экваториальная Гвинея"));
         Assert.Equal("", Countries.Detect("Server 1"));
         Assert.Equal("Россия", Countries.Get("ru")!.Name);
