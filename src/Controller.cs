@@ -714,6 +714,8 @@ public sealed class Controller
         // would deadlock, because SemaphoreSlim(1, 1) does not re-enter. The backoff grows with
         // the attempt: 1 s, then 2 s, then 3 s.
         await Task.Delay(1000 * attempt);
+        // A disconnect during the delay has moved the status off "connecting"; it stands.
+        if (_status != "connecting") return;
         // Connect returns at once while IsActive, and "connecting" counts as active. The status
         // must be moved off "connecting" first, or the reconnect would never start.
         _status = "off";

@@ -236,7 +236,7 @@ public static class LinkParser
         var userinfo = rest[..at];
         var hostport = rest[(at + 1)..];
         var userdec = $"{Uri.UnescapeDataString(userinfo)}";
-        if (!userdec.Contains(':')) userdec = B64(userinfo) ?? throw new FormatException();
+        if (!userdec.Contains(':')) userdec = B64(userdec) ?? throw new FormatException();
         var colon = userdec.IndexOf(':');
         var method = userdec[..colon];
         var password = userdec[(colon + 1)..];
@@ -324,8 +324,8 @@ public static class LinkParser
     {
         var u = Url.Split(line);
         var port = u.Port == 0 ? 443 : u.Port;
-        int.TryParse(u.Q("") ?? u.Q("up"), out var upM);
-        int.TryParse(u.Q("") ?? u.Q("down"), out var downM);
+        int.TryParse(u.Q("upmbps") ?? u.Q("up"), out var upM);
+        int.TryParse(u.Q("downmbps") ?? u.Q("down"), out var downM);
         var ob = new JsonObject
         {
             ["type"] = "hysteria",

@@ -70,7 +70,7 @@ public sealed class TunServiceHost : IDisposable
     {
         while (!ct.IsCancellationRequested)
         {
-            NamedPipeServerStream server;
+            NamedPipeServerStream? server = null;
             try
             {
                 // Доступ к каналу: LocalSystem, администраторы, текущий
@@ -100,9 +100,10 @@ public sealed class TunServiceHost : IDisposable
                 await server.WaitForConnectionAsync(ct);
                 _ = Task.Run(() => Serve(server));
             }
-            catch (OperationCanceledException) { break; }
+            catch (OperationCanceledException) { server?.Dispose(); break; }
             catch (Exception ex)
             {
+                server?.Dispose();
                 Add("канал: " + ex.Message);
                 // The pause keeps a failure that repeats from becoming a busy loop that floods the
                 // log.
@@ -309,7 +310,7 @@ public static class TunServiceSetup
 
     static int Sc(string args)
     {
-        var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("sc.exe", args)
+        using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("sc.exe", args)
         {
             UseShellExecute = false,
             CreateNoWindow = true,

@@ -137,6 +137,14 @@ public class ConnectTests
         app.Log("восстановление 1/3", mark);
         app.Toast("Связь восстановлена.", mark);
         Assert.True(app.C.IsActive);
+
+        // отключение в паузе перед переподключением (2 с) остаётся в силе
+        mark = app.Mark();
+        foreach (var p in Process.GetProcessesByName("sing-box")) p.Kill();
+        app.Log("восстановление 2/3", mark);
+        app.Send(new { type = "disconnect" });
+        Thread.Sleep(3500);
+        Assert.False(app.C.IsActive);
     }
 
     [Fact]

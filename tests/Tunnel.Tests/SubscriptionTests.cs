@@ -85,10 +85,19 @@ public class SubscriptionTests
         mark = app.Mark();
         app.Send(new { type = "addSub", text = Trojan });
         app.Toast("Добавлено ключей: 1.", mark);
+        // скорости hysteria в upmbps/downmbps; base64 в ss с экранированным «=»
+        mark = app.Mark();
+        app.Send(new { type = "addSub", text = "hysteria://127.0.0.1:4443?upmbps=30&downmbps=200#Hy\n" +
+                                              $"ss://{B64("aes-256-gcm:pw").Replace("=", "%3D")}@127.0.0.1:8388#SS" });
+        app.Toast("Добавлено ключей: 2.", mark);
 
         var manual = app.C.State.Subs.Single();
         Assert.Equal(("manual", "Мои ключи", ""), (manual.Id, manual.Name, manual.Url));
-        Assert.Equal(["Trojan", "VLESS · Reality", "WireGuard"], manual.Servers.Select(s => s.Protocol));
+        Assert.Equal(["Trojan", "VLESS · Reality", "WireGuard", "Hysteria", "Shadowsocks"], manual.Servers.Select(s => s.Protocol));
+        var hy = JsonDocument.Parse(manual.Servers[3].OutboundJson).RootElement;
+        Assert.Equal((30, 200), (hy.GetProperty("up_mbps").GetInt32(), hy.GetProperty("down_mbps").GetInt32()));
+        var ss = JsonDocument.Parse(manual.Servers[4].OutboundJson).RootElement;
+        Assert.Equal(("aes-256-gcm", "pw"), (ss.GetProperty("method").GetString(), ss.GetProperty("password").GetString()));
         Assert.All(manual.Servers, s => Assert.Equal("manual", s.SubId));
         Assert.Equal("manual", Store.Load().Settings.ActiveSub);
     }
