@@ -348,7 +348,7 @@ public sealed class Controller
         }
         var st = State.Settings;
         // The current selection is remembered per subscription, so switching back restores it.
-        if (current != null) st.SelectedBySub[current.Id] = st.Selected!;
+        if (current != null) st.SelectedBySub[current.Id] = st.Selected;
         st.ActiveSub = sub.Id;
         st.Selected = SelectedFor(sub, st.SelectedBySub.GetValueOrDefault(sub.Id));
         _autoNow = null;

@@ -235,7 +235,7 @@ public static class LinkParser
         var at = rest.LastIndexOf('@');
         var userinfo = rest[..at];
         var hostport = rest[(at + 1)..];
-        var userdec = $"{Uri.UnescapeDataString(userinfo)}";
+        var userdec = Uri.UnescapeDataString(userinfo);
         if (!userdec.Contains(':')) userdec = B64(userdec) ?? throw new FormatException();
         var colon = userdec.IndexOf(':');
         var method = userdec[..colon];
